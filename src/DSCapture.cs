@@ -454,18 +454,15 @@ namespace DirectShowTest
 				if(((w & 0x03) != 0) || (w < 32) || (w > 4096) || (h < 32) || (h > 4096)) return;
 				int stride = w * 3;
 
-				GCHandle handle = GCHandle.Alloc(this.frameArray, GCHandleType.Pinned);
-				int scan0 = (int)handle.AddrOfPinnedObject();
-
-                // The buffer holds rows bottom to top, so scan0 is moved to the last row and a
-                // negative stride walks upward; for 640x480 the offset is 479 * 1920 = 919680
-                // bytes.
-                scan0 += (h - 1) * stride;
-                Bitmap tb = new Bitmap(w, h, -stride, PixelFormat.Format24bppRgb, (IntPtr)scan0);
-                this.capturedBitmap = new Bitmap(w, h, -stride, PixelFormat.Format24bppRgb, (IntPtr)scan0);
-                handle.Free();
-                // Dropping the buffer makes the next StartGrabber allocate a fresh one, since both
-                // bitmaps above point into this array's memory rather than owning a copy.
+                // The buffer holds rows bottom to top, so it is copied into a bitmap that owns its
+                // pixels and then flipped; both bitmaps stay valid after the buffer is dropped.
+                Bitmap tb = new Bitmap(w, h, PixelFormat.Format24bppRgb);
+                BitmapData data = tb.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+                Marshal.Copy(this.frameArray, 0, data.Scan0, stride * h);
+                tb.UnlockBits(data);
+                tb.RotateFlip(RotateFlipType.RotateNoneFlipY);
+                this.capturedBitmap = (Bitmap)tb.Clone();
+                // Dropping the buffer makes the next StartGrabber allocate a fresh one.
                 this.frameArray = null;       
                 Image captureImage = null;
                 if (videoNum == 0)
