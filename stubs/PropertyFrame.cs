@@ -20,7 +20,6 @@ namespace DShowNET.StandIn
 			Button ok = new Button();
 			ok.Text = "OK";
 			ok.Dock = DockStyle.Bottom;
-			ok.DialogResult = DialogResult.OK;
 			ok.Click += delegate{ Close(); };
 			Controls.Add(list);
 			Controls.Add(ok);

@@ -129,7 +129,7 @@ namespace DirectShowTest.Tests
 			Find<ComboBox>("deviceComboBox").SelectedIndex = 1;
 			Click("previewButton");
 			Assert.True(Pump(() => IsGreen(PanelPicture().GetPixel(20, 300))));
-			Assert.Equal(1, panel.Controls.Count);
+			Assert.Single(panel.Controls);
 
 			Click("stopButton");
 			Assert.Empty(panel.Controls);
