@@ -470,6 +470,7 @@ namespace DirectShowTest
                     captureImage = parentForm.PictureBoxImage;
                     parentForm.PictureBoxImage = tb;
                 }
+                else tb.Dispose();
                 if (captureImage != null) captureImage.Dispose();
                 this.updatedFlag = true;
 			}
@@ -663,6 +664,7 @@ namespace DirectShowTest
 			// The settings dialog runs on its own thread so the modal frame does not block this
 			// form's message loop; the finalizer aborts it if still running.
 			this.propertyThread = new Thread(new ThreadStart(ShowDetailPropertyWorker));
+			this.propertyThread.SetApartmentState(ApartmentState.STA);
 			this.propertyThread.Start();
 		}
 		/// <summary>

@@ -1,8 +1,10 @@
 // Stand-in for the Windows COM runtime's class registry: it answers the CoCreateInstance calls of the
 // native stand-in (ole32.c) with the stand-in host's classes (filter graph, capture graph builder,
-// sample grabber, cameras) and hands OleCreatePropertyFrame on to the stand-in property frame.
+// sample grabber, cameras) and hands OleCreatePropertyFrame on to the stand-in property frame. Like
+// the OLE property frame, that frame opens only on a single-threaded apartment thread.
 using System;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace DShowNET.StandIn
 {
@@ -12,6 +14,7 @@ namespace DShowNET.StandIn
 	internal static class ComHost
 	{
 		private const int REGDB_E_CLASSNOTREG = unchecked((int)0x80040154);
+		private const int CO_E_NOTINITIALIZED = unchecked((int)0x800401F0);
 
 		private delegate int Factory(ref Guid clsid, ref Guid iid, out IntPtr ppv);
 		private delegate int Frame(IntPtr owner, [MarshalAs(UnmanagedType.LPWStr)] string caption, [MarshalAs(UnmanagedType.IUnknown)] object obj, int pages, IntPtr pageIds);
@@ -90,6 +93,7 @@ namespace DShowNET.StandIn
 
 		private static int OpenFrame(IntPtr owner, string caption, object obj, int pages, IntPtr pageIds)
 		{
+			if(Thread.CurrentThread.GetApartmentState() != ApartmentState.STA) return CO_E_NOTINITIALIZED;
 			Guid[] ids = new Guid[pages];
 			for(int i = 0; i < pages; i++){
 				ids[i] = (Guid)Marshal.PtrToStructure(new IntPtr(pageIds.ToInt64() + i * 16), typeof(Guid));
