@@ -110,12 +110,12 @@ namespace DirectShowTest
                 }
 
                 // 再生開始
-                int intz = mediaControl.Run();
+                int hr = mediaControl.Run();
                 // Negative HRESULTs mean failure; success codes such as S_FALSE (the graph is
                 // still changing state) are not negative.
-                if (intz < 0)
+                if (hr < 0)
                 {
-                    Marshal.ThrowExceptionForHR(intz);
+                    Marshal.ThrowExceptionForHR(hr);
                 }
                 return true;
             }
@@ -199,24 +199,24 @@ namespace DirectShowTest
 
         private bool SetupGraph()
         {
-            int intz;
+            int hr;
             IBaseFilter muxFilter = null;
             IFileSinkFilter fileWriterFilter = null;
             
             try
             {
                 // キャプチャオブジェクトにフィルターグラフを設定
-                intz = captureGraphBuilder.SetFiltergraph(graphBuilder);
-                if (intz < 0)
+                hr = captureGraphBuilder.SetFiltergraph(graphBuilder);
+                if (hr < 0)
                 {
-                    Marshal.ThrowExceptionForHR(intz);
+                    Marshal.ThrowExceptionForHR(hr);
                 }
 
                 // ビデオキャプチャデバイスを追加
-                intz = graphBuilder.AddFilter(captureFilter, "Video Capture Device");
-                if (intz < 0)
+                hr = graphBuilder.AddFilter(captureFilter, "Video Capture Device");
+                if (hr < 0)
                 {
-                    Marshal.ThrowExceptionForHR(intz);
+                    Marshal.ThrowExceptionForHR(hr);
                 }
 
                 const string fileName = "./tmp.avi";
@@ -225,20 +225,20 @@ namespace DirectShowTest
                 // keeps them alive, so the local references are released in finally.
                 Guid subType = MediaSubType.Avi;
                 // AVI出力用フィルターを作成 
-                intz = captureGraphBuilder.SetOutputFileName(ref subType, fileName, out muxFilter, out fileWriterFilter);
-                if( intz < 0 )
+                hr = captureGraphBuilder.SetOutputFileName(ref subType, fileName, out muxFilter, out fileWriterFilter);
+                if( hr < 0 )
                 {
-                    Marshal.ThrowExceptionForHR(intz);
+                    Marshal.ThrowExceptionForHR(hr);
                 }
 
                 // キャプチャとコーデックの接続
                 category = PinCategory.Capture;
                 mediaType = MediaType.Video;
                 // Capture pin goes to the AVI mux, which writes the recorded stream to tmp.avi.
-                intz = captureGraphBuilder.RenderStream(ref category, ref mediaType, captureFilter, null, muxFilter);
-                if (intz < 0)
+                hr = captureGraphBuilder.RenderStream(ref category, ref mediaType, captureFilter, null, muxFilter);
+                if (hr < 0)
                 {
-                    Marshal.ThrowExceptionForHR(intz);
+                    Marshal.ThrowExceptionForHR(hr);
                 }
 
                 // プレビュー出力
@@ -246,10 +246,10 @@ namespace DirectShowTest
                 mediaType = MediaType.Video;
                 // A null sink lets the builder pick a default renderer for the preview pin; that
                 // renderer's window is the one the graph exposes as IVideoWindow.
-                intz = captureGraphBuilder.RenderStream(ref category, ref mediaType, captureFilter, null, null);
-                if (intz < 0)
+                hr = captureGraphBuilder.RenderStream(ref category, ref mediaType, captureFilter, null, null);
+                if (hr < 0)
                 {
-                    Marshal.ThrowExceptionForHR(intz);
+                    Marshal.ThrowExceptionForHR(hr);
                 }
 
                 return true;
@@ -279,28 +279,28 @@ namespace DirectShowTest
         {
             try
             {
-                int intz = videoWindow.put_Owner(videoPanel.Handle);
-                if (intz < 0)
+                int hr = videoWindow.put_Owner(videoPanel.Handle);
+                if (hr < 0)
                 {
-                    Marshal.ThrowExceptionForHR(intz);
+                    Marshal.ThrowExceptionForHR(hr);
                 }
 
                 // WS_CHILD keeps the video window inside the panel rather than as a separate
                 // top-level window.
-                intz = videoWindow.put_WindowStyle(WS_CHILD | WS_CLIPCHILDREN);
-                if (intz < 0)
+                hr = videoWindow.put_WindowStyle(WS_CHILD | WS_CLIPCHILDREN);
+                if (hr < 0)
                 {
-                    Marshal.ThrowExceptionForHR(intz);
+                    Marshal.ThrowExceptionForHR(hr);
                 }
 
                 // Sizing happens before the window is made visible, so it never shows at its
                 // default size.
                 ResizeVideoWindow();
 
-                intz = videoWindow.put_Visible(DsHlp.OATRUE);
-                if (intz < 0)
+                hr = videoWindow.put_Visible(DsHlp.OATRUE);
+                if (hr < 0)
                 {
-                    Marshal.ThrowExceptionForHR(intz);
+                    Marshal.ThrowExceptionForHR(hr);
                 }
                 return true;
             }
