@@ -86,11 +86,10 @@ namespace DirectShowTest
 			}
 
 			// デバイスを選択
-			DsDevice dev = null;
 			// videoNum indexes the enumerated device list directly; an index past the end throws
 			// ArgumentOutOfRangeException rather than returning, since only a null entry is
 			// checked.
-			dev = captureDevices[videoNum] as DsDevice;
+			DsDevice dev = captureDevices[videoNum] as DsDevice;
 			if(dev == null) return;
 
 			// ビデオを初期化
@@ -392,9 +391,7 @@ namespace DirectShowTest
 			if(this.sampleGrabber == null) return false;
 
 			if(this.frameArray == null){
-				int size;
-
-                    size = this.videoInfoHeader.BmiHeader.ImageSize;
+                    int size = this.videoInfoHeader.BmiHeader.ImageSize;
                     // A frame size outside roughly 1 KB to 16 MB is rejected; the buffer gets
                     // 64000 spare bytes so a sample slightly larger than ImageSize still passes
                     // the length check in BufferCB.
@@ -681,13 +678,13 @@ namespace DirectShowTest
 				int hr = specifyPropertyPages.GetPages(out caGUID);
 				if(hr != 0) Marshal.ThrowExceptionForHR(hr);
 
-				object objps = (object)this.specifyPropertyPages;
+				object objps = this.specifyPropertyPages;
 				hr = OleCreatePropertyFrame(this.Handle, 30, 30, null, 1, ref objps, caGUID.cElems, caGUID.pElems, 0, 0, IntPtr.Zero);
 			}
 			finally{
 				// The page CLSID array is allocated by GetPages and must be freed with
 				// CoTaskMemFree even when creating the frame fails.
-				if( caGUID.pElems != (IntPtr) 0) Marshal.FreeCoTaskMem(caGUID.pElems);
+				if( caGUID.pElems != IntPtr.Zero) Marshal.FreeCoTaskMem(caGUID.pElems);
 			}
 		}
 

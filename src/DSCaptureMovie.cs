@@ -53,10 +53,9 @@ namespace DirectShowTest
                 return;
             }
             // ビデオキャプチャデバイス
-            DsDevice dev = null;
             // videoNum must be a valid index into the device list; an index out of range throws
             // here instead of returning.
-            dev = captureDevices[ videoNum ] as DsDevice;
+            DsDevice dev = captureDevices[ videoNum ] as DsDevice;
             if (dev == null)
             {
                 return;
