@@ -56,10 +56,10 @@ namespace DirectShowTest
 
 				// プレイ開始
 				int hr = mediaControl.Run();				
-				int	q=0;
+				int	evCode=0;
 				// Waits up to one second for playback to complete before checking the Run result,
 				// so the constructor can block for that long.
-				mediaEvent.WaitForCompletion(1000, out q);
+				mediaEvent.WaitForCompletion(1000, out evCode);
 				if(hr < 0) Marshal.ThrowExceptionForHR(hr);
 			}
 			catch(Exception se){
