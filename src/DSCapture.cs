@@ -290,7 +290,7 @@ namespace DirectShowTest
 				hr = captureGraphBuilder.RenderStream(ref cat, ref med, captureFilter, null, grabFilter);
 				if(hr < 0) Marshal.ThrowExceptionForHR(hr);
 
-				// Captureフィルタ→ Grabber（プレビュー用）
+				// Captureフィルタ→ Renderer（プレビュー用）
 
 				cat = PinCategory.Preview; med = MediaType.Video;
 				// A null sink lets the builder add a default renderer for the preview pin, which
@@ -482,7 +482,7 @@ namespace DirectShowTest
 				if(mediaEvent != null) OnGraphNotify();
 				// Graph notifications are fully handled here, so the default window procedure is
 				// skipped for them.
-				return; // no DefWndPorc when handle message
+				return; // no DefWndProc when handle message
 			}
 			base.WndProc(ref m);
 		}
@@ -508,7 +508,7 @@ namespace DirectShowTest
 		/// ISampleGrabberインタフェースのメソッド
 		/// </summary>
 		/// <param name="SampleTime">indicating the start time of the sample (in seconds)</param>
-		/// <param name="pSample">the sample caption</param>
+		/// <param name="pSample">the sample</param>
 		/// <returns>エラーコード</returns>
 		int DShowNET.ISampleGrabberCB.SampleCB(double SampleTime, IMediaSample pSample)
 		{

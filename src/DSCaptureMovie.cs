@@ -335,9 +335,7 @@ namespace DirectShowTest
                 if (mediaControl != null)
                 {
                     mediaControl.Stop();
-                    // Pauses so the stopped graph can settle before its interfaces are dropped;
-                    // the nearby comment ties this to the preview no longer showing when the graph
-                    // is watched remotely from GraphEdit.
+                    // Pauses so the stopped graph can settle before its interfaces are dropped.
                     Thread.Sleep(100);
                     // mediaControl, mediaEvent and videoWindow are casts of the same graphBuilder
                     // object, so they are only nulled here; the single ReleaseComObject on
@@ -376,8 +374,6 @@ namespace DirectShowTest
 
                 if (captureFilter != null)
                 {
-                    // The filter is stopped on its own because a Stop failure elsewhere in this
-                    // method jumps to the catch and skips the rest of the cleanup.
                     captureFilter.Stop();
                     Marshal.ReleaseComObject(captureFilter); captureFilter = null;
                 }
